@@ -9,7 +9,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using OGSoundRemaster.Audio;
@@ -249,7 +248,7 @@ namespace OGSoundRemaster
             // requested, so a later play can use the replacement.
             AudioClip clip = Store.GetImmediate(match);
             if (clip == null)
-                Store.Request(match, null);
+                Store.Request(match, c => Remapper.Pin(original, c));
 
             return clip;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using AudioClip = UnityEngine.AudioClip;
@@ -30,9 +31,44 @@ public static class Remapper
     public static bool Enabled = true;
 
     /// <summary>
-    /// Plain counters that are not updated in this file and are read or written without the lock.
+    /// Counted by <see cref="Resolve"/> with Interlocked, outside the lock; the report reads them.
     /// </summary>
     public static long Hits, Misses, Lookups;
+
+    /// <summary>
+    /// The replacement for a clip of the game's, or null to play it as it is. Our own clips are
+    /// never remapped. A remembered replacement is answered while the store still holds it; an
+    /// original already known to have none costs one lookup; otherwise <see cref="Fallback"/> is
+    /// asked, outside the lock, and its answer pinned or the original recorded as having none.
+    /// </summary>
+    public static AudioClip Resolve(AudioClip original)
+    {
+        if (!Enabled || original == null) return null;
+        nint op = original.Pointer;
+        if (op == IntPtr.Zero || ClipRegistry.IsOurs(op)) return null;
+        Interlocked.Increment(ref Lookups);
+
+        lock (_lock)
+        {
+            if (_memo.TryGetValue(op, out var pinned))
+            {
+                if (ClipRegistry.IsOurs(pinned.Pointer)) { Interlocked.Increment(ref Hits); return pinned; }
+                _memo.Remove(op);
+            }
+            else if (_noMatch.Contains(op)) { Interlocked.Increment(ref Misses); return null; }
+        }
+
+        AudioClip replacement = Fallback?.Invoke(original);
+        if (replacement != null)
+        {
+            Pin(original, replacement);
+            Interlocked.Increment(ref Hits);
+            return replacement;
+        }
+        lock (_lock) _noMatch.Add(op);
+        Interlocked.Increment(ref Misses);
+        return null;
+    }
 
     /// <summary>
     /// Pins a replacement NOW, overwriting whatever is recorded for the original.

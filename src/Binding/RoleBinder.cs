@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Runtime;
 using OGSoundRemaster.Audio;
 using OGSoundRemaster.Mapping;
 using UnityEngine;
@@ -889,8 +888,9 @@ namespace OGSoundRemaster.Binding
 
                 AudioClip current = null;
                 try { current = src.clip; } catch { }
-                // Sources with no clip are not counted in found.
+                // Sources with no clip, or with one of ours, are not counted in found.
                 if (current == null) continue;     // no clip yet
+                if (ClipRegistry.IsOurs(current.Pointer)) continue;
 
                 found++;
 
