@@ -86,7 +86,7 @@ namespace UnityEngine
         public Component() { }
         public Component(IntPtr pointer) : base(pointer) { }
 
-        internal bool Awake;
+        internal bool Woken;
 
         public GameObject gameObject { get; internal set; }
 
@@ -229,8 +229,8 @@ namespace UnityEngine
 
         internal static void Wake(Component c)
         {
-            if (c.Awake || c.Destroyed) return;
-            c.Awake = true;
+            if (c.Woken || c.Destroyed) return;
+            c.Woken = true;
             Send(c, "Awake");
         }
 
