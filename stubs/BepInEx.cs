@@ -10,24 +10,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version)
-        {
-            GUID = guid;
-            Name = name;
-            Version = version;
-        }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string processName) { ProcessName = processName; }
-
-        public string ProcessName { get; }
+        public BepInProcess(string processName) { }
     }
 
     public static class Paths
@@ -41,9 +32,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -51,7 +42,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + _sourceName + "] " + data);
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count { get { return _items.Count; } }
 
-        public T this[int index] { get { return _items[index]; } set { _items[index] = value; } }
+        public T this[int index] { get { return _items[index]; } }
 
         public void Add(T item) { _items.Add(item); }
     }
