@@ -106,10 +106,15 @@ public class JobTests
     }
 
     [Fact]
-    public void MusicAndScreens_GetTheMissionsMusicAndTheFailVoiceOver()
+    public void MusicScreensAndVoices_GetTheMissionsMusicTheFailVoiceOverAndEachPacksVoices()
     {
-        using var host = new Host("music/calm01", "music/tension03", "briefing/mission1s", "briefing/mission1f");
+        using var host = new Host("music/calm01", "music/tension03", "briefing/mission1s", "briefing/mission1f",
+            "avoice1/attack", "avoice2/attack");
         host.Load();
+        var packs = new Il2CppSystem.Collections.Generic.List<SquadMemberVoicePack>();
+        packs.Add(new SquadMemberVoicePack { attackMyTargetSound = Spawn<RandomSoundPlayer>("attack") });
+        packs.Add(new SquadMemberVoicePack { attackMyTargetSound = Spawn<RandomSoundPlayer>("attack") });
+        Spawn<GameManager>("Game", g => g.squadMemberVoicePacks = packs);
         var mission = Spawn<MissionManager>("Mission", m =>
         {
             m.missionIndex = 2;
@@ -121,6 +126,8 @@ public class JobTests
         Frames(1);
         Assert.Equal(new[] { "OGSR:music/calm01", "OGSR:music/tension03" }, Names(mission.missionMusicObject.clips));
         Assert.Equal("OGSR:briefing/mission1f", debrief.voSound.clip.name);
+        Assert.Equal(new[] { "OGSR:avoice1/attack", "OGSR:avoice2/attack" },
+            new[] { packs[0].attackMyTargetSound.clips[0].name, packs[1].attackMyTargetSound.clips[0].name });
     }
 
     [Fact]
