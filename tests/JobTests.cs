@@ -164,7 +164,7 @@ public class JobTests
     [Fact]
     public void ClipStore_DecodesOffTheMainThread_FailsToNull_AndEvictsIdleClips()
     {
-        using var host = new Host("long:4", "broken");
+        using var host = new Host("long:4", "broken", "slow");
         var bank = new AudioBank();
         bank.Scan(host.BankDir, null);
         File.WriteAllBytes(bank.Get("broken").FullPath, new byte[100]);
@@ -179,6 +179,23 @@ public class JobTests
         store.PumpMainThread();
         Assert.Equal((1, 0), (store.Evictions, store.LiveClips));
         Assert.False(ClipRegistry.IsOurs(longClip.Pointer));
+        store.Shutdown();
+
+        // A short clip that a worker is decoding (here from a pipe that holds it) is not decoded again inline.
+        var slow = bank.Get("slow");
+        byte[] wav = File.ReadAllBytes(slow.FullPath);
+        File.Delete(slow.FullPath);
+        System.Diagnostics.Process.Start("mkfifo", slow.FullPath).WaitForExit();
+        store = new ClipStore(bank, 1L << 30, null);
+        store.Prefetch(new[] { slow });
+        var pipe = new FileStream(slow.FullPath, FileMode.Open, FileAccess.Write);
+        var writer = Task.Run(() => { Thread.Sleep(300); pipe.Write(wav); pipe.Dispose(); });
+        Assert.Null(store.GetImmediate(slow));
+        AudioClip slowClip = null;
+        store.Request(slow, c => slowClip = c);
+        Assert.True(FramesUntil(() => { store.PumpMainThread(); return slowClip != null; }));
+        writer.Wait();
+        Assert.Equal((0, 0, 1), (store.SyncDecodes, store.DecodeFailures, store.LiveClips));
         store.Shutdown();
     }
 

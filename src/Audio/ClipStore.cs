@@ -90,6 +90,7 @@ public sealed partial class ClipStore
     private readonly long _budgetBytes;
 
     private int _decodeFailures;
+    private int _crossThreadDeferrals;
 
     /// <summary>Short, speech-scale clips are cheap enough to decode inline on an actual-hit.</summary>
     private const float SyncDecodeMaxSeconds = 2.5f;
@@ -119,7 +120,7 @@ public sealed partial class ClipStore
     public long BudgetBytes { get { return _budgetBytes; } }
     public int Evictions { get; private set; }
     public int SyncDecodes { get; private set; }
-    public int CrossThreadDeferrals { get; private set; }
+    public int CrossThreadDeferrals { get { return Volatile.Read(ref _crossThreadDeferrals); } }
 
     public ClipStore(AudioBank bank, long budgetBytes, Action<string> warn)
     {
@@ -179,7 +180,7 @@ public sealed partial class ClipStore
             SafeInvoke(action);
             return;
         }
-        CrossThreadDeferrals++;
+        Interlocked.Increment(ref _crossThreadDeferrals);
         _mainQueue.Enqueue(action);
     }
 
@@ -202,7 +203,9 @@ public sealed partial class ClipStore
         // Any lookup refreshes LastUse, which restarts the 25 s idle count before eviction.
         s.LastUse = NowSeconds();
         int st = Volatile.Read(ref s.State);
-        if (st == (int)State.Live) return s.Clip;
+        // Read under the slot lock, which eviction also takes, so a clip seen Live here is not
+        // destroyed by an eviction running on the main thread meanwhile.
+        if (st == (int)State.Live) lock (s) { if (Volatile.Read(ref s.State) == (int)State.Live) return s.Clip; }
         if (st == (int)State.Failed) return null;
 
         // Non-main callers can never materialise; make sure a decode is in flight and
@@ -223,9 +226,10 @@ public sealed partial class ClipStore
 
         if (file.Duration <= SyncDecodeMaxSeconds)
         {
-            // Exchanges from the observed state. Taking a Queued slot makes the worker's own
-            // Queued→Decoding exchange fail, so the worker skips that slot.
-            if (Interlocked.CompareExchange(ref s.State, (int)State.Decoding, st) == st)
+            // Exchanges from the observed Cold or Queued state. Taking a Queued slot makes the
+            // worker's own Queued→Decoding exchange fail, so the worker skips that slot; a slot a
+            // worker is already decoding is left to it.
+            if (st != (int)State.Decoding && Interlocked.CompareExchange(ref s.State, (int)State.Decoding, st) == st)
             {
                 if (DecodeInto(s))
                 {
@@ -234,8 +238,8 @@ public sealed partial class ClipStore
                     return s.Clip;
                 }
             }
-            // Reached when another thread changed the state first or the decode failed; the
-            // original plays this time.
+            // Reached when a worker is decoding, another thread changed the state first or the
+            // decode failed; the original plays this time.
             return null;
         }
 
@@ -277,17 +281,19 @@ public sealed partial class ClipStore
         // receives null for a clip it merely raced against, and nobody gets a second chance.
         if (onReady != null)
         {
-            bool live = false;
+            bool done = false;
             AudioClip clip = null;
             lock (s)
             {
-                // Rechecked under the slot lock, which FlushWaiters also takes. Since Live is
-                // written before the flush, a continuation is either parked before the flush or
-                // sees Live here.
-                if (Volatile.Read(ref s.State) == (int)State.Live) { live = true; clip = s.Clip; }
+                // Rechecked under the slot lock, which FlushWaiters also takes. Since Live and
+                // Failed are written before the flush, a continuation is either parked before the
+                // flush or sees Live (its clip) or Failed (null) here.
+                st = Volatile.Read(ref s.State);
+                if (st == (int)State.Live) { done = true; clip = s.Clip; }
+                else if (st == (int)State.Failed) done = true;
                 else (s.Waiters ?? (s.Waiters = new List<Action<AudioClip>>(2))).Add(onReady);
             }
-            if (live) { var c = clip; RunOnMain(() => onReady(c)); return; }
+            if (done) { var c = clip; RunOnMain(() => onReady(c)); return; }
         }
 
         // Does nothing unless the slot is Cold.
@@ -539,6 +545,14 @@ public sealed partial class ClipStore
         for (int i = 0; i < _evictScratch.Count && Interlocked.Read(ref _residentBytes) > _budgetBytes; i++)
         {
             var s = _evictScratch[i];
+            // Under the slot lock, which GetImmediate takes to read a Live clip, a clip looked up
+            // since the scan above is kept, and any other goes back to Cold before it is destroyed,
+            // so the next request decodes the file again.
+            lock (s)
+            {
+                if (now - s.LastUse < EvictIdleSeconds) continue;
+                Volatile.Write(ref s.State, (int)State.Cold);
+            }
             try
             {
                 // Unregistered first, so the pointer leaves the registry before the clip is
@@ -549,8 +563,6 @@ public sealed partial class ClipStore
             catch { }
 
             s.Clip = null;
-            // Back to Cold, so the next request decodes the file again.
-            Volatile.Write(ref s.State, (int)State.Cold);
             Interlocked.Add(ref _residentBytes, -s.File.DecodedBytes);
             LiveClips--;
             Evictions++;

@@ -141,13 +141,17 @@ public sealed class NameResolver
             // descriptive tokens are discriminating; tiny tokens are near-noise
             var specificity = tok.Length >= 5 ? 1.4f : tok.Length >= 3 ? 1.0f : 0.5f;
             maxPossible += specificity;
-            // A literal token hit weighs 3 per unit of specificity, and a synonym hit weighs 2.2.
-            // A synonym that maps to itself adds both.
+            // A literal token hit weighs 3 per unit of specificity, and a synonym hit weighs 2.2,
+            // shared among the synonym's underscore-separated parts, as file names are split on
+            // '_'. A synonym that maps to itself adds both.
             Accumulate(tok, specificity * 3f);
 
             if (Synonyms.TryGetValue(tok, out var syns))
                 for (var s = 0; s < syns.Length; s++)
-                    Accumulate(syns[s], specificity * 2.2f);
+                {
+                    var parts = syns[s].Split('_');
+                    foreach (var part in parts) Accumulate(part, specificity * 2.2f / parts.Length);
+                }
         }
 
         // The score map is empty when no clip token or synonym appears in any bank file.
@@ -202,8 +206,8 @@ public sealed class NameResolver
     }
 
     /// <summary>
-    /// Keys and values are compared ordinally against lowercase tokens. A value only scores when it
-    /// equals a whole token of some bank file.
+    /// Keys and values are compared ordinally against lowercase tokens. A value, or each part of it
+    /// between underscores, only scores when it equals a whole token of some bank file.
     /// </summary>
     private static readonly Dictionary<string, string[]> Synonyms = new(StringComparer.Ordinal)
     {

@@ -250,8 +250,9 @@ namespace OGSoundRemaster.Mapping
         {
             string n = Norm(objectName);
             // These are substring tests on the normalized name, so a match can fall anywhere in
-            // it. Every name without a match, null included, gets the Panzer IV cue.
-            if (n.Contains("sherman") || n.Contains("allied") || n.Contains("us"))
+            // it, except "us", which must be a whole token of the name so that "Ausf" is not read
+            // as it. Every name without a match, null included, gets the Panzer IV cue.
+            if (n.Contains("sherman") || n.Contains("allied") || Array.IndexOf(NameResolver.Tokenize(objectName), "us") >= 0)
                 return G("shermanfire");
             return G("panzer4-fire");
         }
