@@ -189,12 +189,13 @@ public class JobTests
         store = new ClipStore(bank, 1L << 30, null);
         store.Prefetch(new[] { slow });
         var pipe = new FileStream(slow.FullPath, FileMode.Open, FileAccess.Write);
-        var writer = Task.Run(() => { Thread.Sleep(300); pipe.Write(wav); pipe.Dispose(); });
+        var writer = new Thread(() => { Thread.Sleep(300); pipe.Write(wav); pipe.Dispose(); });
+        writer.Start();
         Assert.Null(store.GetImmediate(slow));
         AudioClip slowClip = null;
         store.Request(slow, c => slowClip = c);
         Assert.True(FramesUntil(() => { store.PumpMainThread(); return slowClip != null; }));
-        writer.Wait();
+        writer.Join();
         Assert.Equal((0, 0, 1), (store.SyncDecodes, store.DecodeFailures, store.LiveClips));
         store.Shutdown();
     }
