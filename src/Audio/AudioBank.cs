@@ -26,7 +26,7 @@ public sealed class BankFile
     public float Duration;
     public long DecodedBytes;
 
-    public int Id; // dense index into LoadedBank.Files
+    public int Id; // dense index into AudioBank.Files
 
     public override string ToString() { return RelPath; }
 }

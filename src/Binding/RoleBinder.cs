@@ -311,11 +311,11 @@ namespace OGSoundRemaster.Binding
 
                 // Every AIController gets an alert sound; the shepherd flag picks dog or enemy
                 // alerts.
-                var ai2 = c.TryCast<AIController>();
-                if (ai2 != null)
+                var aiController = c.TryCast<AIController>();
+                if (aiController != null)
                 {
                     RandomSoundPlayer alert = null;
-                    try { alert = ai2.alertSound; } catch { }
+                    try { alert = aiController.alertSound; } catch { }
                     BindRandomPlayer(alert, shepherd ? _map.DogAlert : _map.EnemyAlert);
                 }
             }
@@ -896,13 +896,13 @@ namespace OGSoundRemaster.Binding
 
                 // A clip that was already remapped takes its pinned replacement directly; no name
                 // resolving and no new pin are needed.
-                AudioClip orchestra = Remapper.Resolve(current);
-                if (orchestra != null)
+                AudioClip remapped = Remapper.Resolve(current);
+                if (remapped != null)
                 {
                     try
                     {
                         bool was = src.isPlaying;
-                        src.clip = orchestra;
+                        src.clip = remapped;
                         if (was) src.Play();
                         swapped++;
                     }
@@ -1004,11 +1004,11 @@ namespace OGSoundRemaster.Binding
                 string subject = (path + " " + clipName).ToLowerInvariant();
                 SoundMap.VehicleFamily family = SoundMap.FamilyOf(root + " " + path);
 
-                List<BankFile> file = VehicleRoleFor(subject, family);
-                if (file == null || file.Count == 0) continue;
+                List<BankFile> files = VehicleRoleFor(subject, family);
+                if (files == null || files.Count == 0) continue;
                 // BindSource is given no seed, so a vehicle role with several options always takes
                 // the first.
-                if (BindSource(src, file)) bound++;
+                if (BindSource(src, files)) bound++;
             }
 
             _sweepScratch.Clear();

@@ -95,8 +95,8 @@ public sealed class NameResolver
             // kept: "walk2" gives "walk" and "walk2", while "mg42" stays only "mg42".
             if (end >= 3 && end < t.Length)
             {
-                var no = t[..end];
-                if (!Stop.Contains(no)) outToks.Add(no);
+                var stem = t[..end];
+                if (!Stop.Contains(stem)) outToks.Add(stem);
                 outToks.Add(t);
             }
             else

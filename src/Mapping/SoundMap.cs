@@ -14,7 +14,7 @@ namespace OGSoundRemaster.Mapping
         public SoundMap(AudioBank bank) { _bank = bank; }
 
         // ------------------------------------------------------------ helpers
-        private List<BankFile> G(params string[] keys) { return _bank.Groups(keys); }
+        private List<BankFile> Groups(params string[] keys) { return _bank.Groups(keys); }
 
         // Single-file lookup for the many sounds that are a single cue. Empty list if absent.
         private List<BankFile> One(string key)
@@ -89,7 +89,7 @@ namespace OGSoundRemaster.Mapping
         // Weapon draw / knife.
         public List<BankFile> WeaponDraw { get { return One("rifle_draw01"); } }
         public List<BankFile> KnifeDraw  { get { return One("knife_draw01"); } }
-        public List<BankFile> KnifeAttack { get { return G("knife_attack"); } }
+        public List<BankFile> KnifeAttack { get { return Groups("knife_attack"); } }
 
         // ------------------------------------------------------ soldier voice
         // Squad role field -> role key, looked up as "<voice pack folder>/<role key>".
@@ -149,22 +149,22 @@ namespace OGSoundRemaster.Mapping
         }
 
         // ---- Enemy soldier / dog voice -----------------------------------------
-        public List<BankFile> EnemyAlert          { get { return G("voice/alert", "voice/notice"); } }
-        public List<BankFile> EnemyDamaged        { get { return G("voice/damage"); } }
-        public List<BankFile> EnemyDeath           { get { return G("voice/death"); } }
-        public List<BankFile> EnemyKilledPlayer    { get { return G("voice/pdead"); } }
-        public List<BankFile> EnemyEndSearch       { get { return G("voice/endsearch"); } }
-        public List<BankFile> DogAttack            { get { return G("dog_attack"); } }
-        public List<BankFile> DogDamaged           { get { return G("dog_damage"); } }
-        public List<BankFile> DogDeath              { get { return G("dog_death"); } }
-        public List<BankFile> DogAlert              { get { return G("dog_alert"); } }
+        public List<BankFile> EnemyAlert          { get { return Groups("voice/alert", "voice/notice"); } }
+        public List<BankFile> EnemyDamaged        { get { return Groups("voice/damage"); } }
+        public List<BankFile> EnemyDeath           { get { return Groups("voice/death"); } }
+        public List<BankFile> EnemyKilledPlayer    { get { return Groups("voice/pdead"); } }
+        public List<BankFile> EnemyEndSearch       { get { return Groups("voice/endsearch"); } }
+        public List<BankFile> DogAttack            { get { return Groups("dog_attack"); } }
+        public List<BankFile> DogDamaged           { get { return Groups("dog_damage"); } }
+        public List<BankFile> DogDeath              { get { return Groups("dog_death"); } }
+        public List<BankFile> DogAlert              { get { return Groups("dog_alert"); } }
 
         // ------------------------------------------------------- impact / world
-        public List<BankFile> HitDirt     { get { return G("hitsounds/bullet_hit_dirt", "hitsounds/bullet_hit_rock"); } }
-        public List<BankFile> HitMetal     { get { return G("hitsounds/bullet_hit_metal"); } }
-        public List<BankFile> HitGlass     { get { return G("hitsounds/bullet_hit_glass"); } }
-        public List<BankFile> HitFlesh     { get { return G("hitsounds/bullet_hit_body"); } }
-        public List<BankFile> HitWood      { get { return G("hitsounds/bullet_hit_wood"); } }
+        public List<BankFile> HitDirt     { get { return Groups("hitsounds/bullet_hit_dirt", "hitsounds/bullet_hit_rock"); } }
+        public List<BankFile> HitMetal     { get { return Groups("hitsounds/bullet_hit_metal"); } }
+        public List<BankFile> HitGlass     { get { return Groups("hitsounds/bullet_hit_glass"); } }
+        public List<BankFile> HitFlesh     { get { return Groups("hitsounds/bullet_hit_body"); } }
+        public List<BankFile> HitWood      { get { return Groups("hitsounds/bullet_hit_wood"); } }
 
         // Footsteps / terrain (movement ticks).
         public List<BankFile> Footsteps
@@ -184,20 +184,20 @@ namespace OGSoundRemaster.Mapping
                 return merged;
             }
         }
-        public List<BankFile> FoliageMove  { get { return G("foliage", "folmove"); } }
+        public List<BankFile> FoliageMove  { get { return Groups("foliage", "folmove"); } }
         public List<BankFile> Wading        { get { return One("wadinglp"); } }
         public List<BankFile> Swimming      { get { return One("swimminglp"); } }
-        public List<BankFile> HitGround     { get { return G("hitground"); } }
+        public List<BankFile> HitGround     { get { return Groups("hitground"); } }
 
         // -------------------------------------------------------- explosives
         public List<BankFile> APMinePlace    { get { return One("apmineplace"); } }
-        public List<BankFile> APMineExplode  { get { return G("apmineexp"); } }
+        public List<BankFile> APMineExplode  { get { return Groups("apmineexp"); } }
         public List<BankFile> ATMinePlace    { get { return One("atmineplace"); } }
-        public List<BankFile> ATMineExplode  { get { return G("atmineexp"); } }
+        public List<BankFile> ATMineExplode  { get { return Groups("atmineexp"); } }
         /// <summary>
         /// This merges the generic mine groups with the AP mine explosions, in that order.
         /// </summary>
-        public List<BankFile> MineExplode    { get { return G("mine_explosion", "apmineexp"); } }
+        public List<BankFile> MineExplode    { get { return Groups("mine_explosion", "apmineexp"); } }
         /// <summary>
         /// This shares the key with ATMinePlace, so placing TNT sounds the same as placing an AT
         /// mine.
@@ -208,7 +208,7 @@ namespace OGSoundRemaster.Mapping
         public List<BankFile> TntTicToc      { get { return One("tic_toc"); } }
         public List<BankFile> TntExplode     { get { return One("tnt_explosion"); } }
 
-        public List<BankFile> GrenadeBounce   { get { return G("grenade_bounce"); } }
+        public List<BankFile> GrenadeBounce   { get { return Groups("grenade_bounce"); } }
         public List<BankFile> GrenadeExplode  { get { return One("grenade_explosion"); } }
         public List<BankFile> GrenadeThrow    { get { return One("grenade_throw"); } }
         public List<BankFile> GrenadeDraw     { get { return One("grenade_draw01"); } }
@@ -221,12 +221,12 @@ namespace OGSoundRemaster.Mapping
         public List<BankFile> PickupGun      { get { return One("pickupgun"); } }
         public List<BankFile> PickupItem     { get { return One("pickupitem"); } }
 
-        public List<BankFile> GenericExplode { get { return G("expl"); } }
-        public List<BankFile> BigExplode     { get { return G("boombg", "bigweapons"); } }
+        public List<BankFile> GenericExplode { get { return Groups("expl"); } }
+        public List<BankFile> BigExplode     { get { return Groups("boombg", "bigweapons"); } }
 
         // Rockets
         public List<BankFile> RocketFly      { get { return One("rocket_fly"); } }
-        public List<BankFile> RocketExplode  { get { return G("rocket_boom"); } }
+        public List<BankFile> RocketExplode  { get { return Groups("rocket_boom"); } }
 
         public List<BankFile> CarHitBody     { get { return One("carhitbody"); } }
 
@@ -237,14 +237,14 @@ namespace OGSoundRemaster.Mapping
         // Doors / map / wood break.
         public List<BankFile> MapOpen        { get { return One("map"); } }
         public List<BankFile> Door           { get { return One("door"); } }
-        public List<BankFile> WoodBreak      { get { return G("woodbreak"); } }
-        public List<BankFile> GlassBreak     { get { return G("glass"); } }
+        public List<BankFile> WoodBreak      { get { return Groups("woodbreak"); } }
+        public List<BankFile> GlassBreak     { get { return Groups("glass"); } }
 
         // Tank / turret mechanicals.
-        public List<BankFile> TankIdle       { get { return G("shermanidlelp", "trckidle"); } }
-        public List<BankFile> TankMove       { get { return G("tank", "trckloop"); } }
+        public List<BankFile> TankIdle       { get { return Groups("shermanidlelp", "trckidle"); } }
+        public List<BankFile> TankMove       { get { return Groups("tank", "trckloop"); } }
         public List<BankFile> TankTurretLoop { get { return One("turret_loop"); } }
-        public List<BankFile> TankTurretMove { get { return G("turretstartstop"); } }
+        public List<BankFile> TankTurretMove { get { return Groups("turretstartstop"); } }
         // German vs allied tank main gun
         public List<BankFile> TankFire(string objectName)
         {
@@ -253,8 +253,8 @@ namespace OGSoundRemaster.Mapping
             // it, except "us", which must be a whole token of the name so that "Ausf" is not read
             // as it. Every name without a match, null included, gets the Panzer IV cue.
             if (n.Contains("sherman") || n.Contains("allied") || Array.IndexOf(NameResolver.Tokenize(objectName), "us") >= 0)
-                return G("shermanfire");
-            return G("panzer4-fire");
+                return Groups("shermanfire");
+            return Groups("panzer4-fire");
         }
 
         // ------------------------------------------------------- vehicles
@@ -279,7 +279,7 @@ namespace OGSoundRemaster.Mapping
             switch (f)
             {
                 case VehicleFamily.Bike:  return One("bike_idlelp");
-                case VehicleFamily.Truck: return G("truck_idlelp", "trckidle");
+                case VehicleFamily.Truck: return Groups("truck_idlelp", "trckidle");
                 // Boats have a single loop, used for idle, driving and start alike.
                 case VehicleFamily.Boat:  return One("uboat_idle");
                 default:                  return One("jeep_idlelp");
@@ -291,7 +291,7 @@ namespace OGSoundRemaster.Mapping
             switch (f)
             {
                 case VehicleFamily.Bike:  return One("bike_drivinglp");
-                case VehicleFamily.Truck: return G("truck_drivinglp", "trckloop");
+                case VehicleFamily.Truck: return Groups("truck_drivinglp", "trckloop");
                 case VehicleFamily.Boat:  return One("uboat_idle");
                 default:                  return One("jeep_drivinglp");
             }
@@ -319,15 +319,15 @@ namespace OGSoundRemaster.Mapping
             }
         }
 
-        public List<BankFile> VehicleCrash         { get { return G("car_crash"); } }
-        public List<BankFile> VehicleGearChange    { get { return G("gearshift"); } }
+        public List<BankFile> VehicleCrash         { get { return Groups("car_crash"); } }
+        public List<BankFile> VehicleGearChange    { get { return Groups("gearshift"); } }
         public List<BankFile> VehicleSkid          { get { return One("vehicle_skid"); } }
         public List<BankFile> VehicleBrake          { get { return One("brake_squeek"); } }
         public List<BankFile> VehicleHorn           { get { return One("buzzer"); } }
         /// <summary>
         /// This reuses the landing group from HitGround.
         /// </summary>
-        public List<BankFile> VehicleSuspension    { get { return G("hitground"); } }
+        public List<BankFile> VehicleSuspension    { get { return Groups("hitground"); } }
 
         // ------------------------------------------------------------- music
         // Music cluster per mission.
@@ -365,7 +365,7 @@ namespace OGSoundRemaster.Mapping
                 if (bf != null) list.Add(bf);
             }
             // Fallback to any calm section if the mission has no usable cluster.
-            if (list.Count == 0) list = G("music/calm", "music/sneaky");
+            if (list.Count == 0) list = Groups("music/calm", "music/sneaky");
             return list;
         }
 
@@ -376,9 +376,9 @@ namespace OGSoundRemaster.Mapping
 
         public List<BankFile> MenuMusic     { get { return One("music/menu"); } }
         public List<BankFile> BriefingMusic { get { return One("music/briefing01"); } }
-        public List<BankFile> BattleMusic   { get { return G("music/battle", "music/action"); } }
-        public List<BankFile> VictoryCamMusic { get { return G("music/victorycam"); } }
-        public List<BankFile> DeathCamMusic   { get { return G("music/deathcam"); } }
+        public List<BankFile> BattleMusic   { get { return Groups("music/battle", "music/action"); } }
+        public List<BankFile> VictoryCamMusic { get { return Groups("music/victorycam"); } }
+        public List<BankFile> DeathCamMusic   { get { return Groups("music/deathcam"); } }
         public List<BankFile> VictoryDebrief  { get { return One("music/victorydebrief01"); } }
         public List<BankFile> FailDebrief     { get { return One("music/faildebrief01"); } }
 
@@ -396,31 +396,31 @@ namespace OGSoundRemaster.Mapping
             // The fallback wraps the index. Index 12 gives 12 % 10 + 1 = 3, and index -1 gives
             // ((-1 % 10) + 10) % 10 + 1 = 10. The result can still be null when that key is also
             // missing.
-            int n1 = ((missionIndex % 10) + 10) % 10 + 1;   // 1..10
-            return _bank.Get("briefing/mission" + n1 + kind.ToString());
+            int wrapped = ((missionIndex % 10) + 10) % 10 + 1;   // 1..10
+            return _bank.Get("briefing/mission" + wrapped + kind.ToString());
         }
 
         // ------------------------------------------------------------ ambient
-        public List<BankFile> AmbientWind    { get { return G("wind_light", "windloop5", "wind2lp"); } }
-        public List<BankFile> AmbientWindGust { get { return G("windgust"); } }
-        public List<BankFile> AmbientBirds   { get { return G("birds_forest_day", "crow_caw", "seagull"); } }
-        public List<BankFile> AmbientNight   { get { return G("cricket1lp", "cricket2lp", "owl_hoot", "frog1lp"); } }
-        public List<BankFile> AmbientOcean   { get { return G("oceanwaves", "waves_rocklp"); } }
-        public List<BankFile> AmbientRiver   { get { return G("rivermd", "riversm", "river"); } }
-        public List<BankFile> AmbientRain    { get { return G("rain1lp"); } }
-        public List<BankFile> AmbientThunder { get { return G("thunder"); } }
+        public List<BankFile> AmbientWind    { get { return Groups("wind_light", "windloop5", "wind2lp"); } }
+        public List<BankFile> AmbientWindGust { get { return Groups("windgust"); } }
+        public List<BankFile> AmbientBirds   { get { return Groups("birds_forest_day", "crow_caw", "seagull"); } }
+        public List<BankFile> AmbientNight   { get { return Groups("cricket1lp", "cricket2lp", "owl_hoot", "frog1lp"); } }
+        public List<BankFile> AmbientOcean   { get { return Groups("oceanwaves", "waves_rocklp"); } }
+        public List<BankFile> AmbientRiver   { get { return Groups("rivermd", "riversm", "river"); } }
+        public List<BankFile> AmbientRain    { get { return Groups("rain1lp"); } }
+        public List<BankFile> AmbientThunder { get { return Groups("thunder"); } }
         /// <summary>
         /// The underwater ambience reuses the swimming loop, and submerge reuses the wading loop.
         /// </summary>
-        public List<BankFile> AmbientUnderwater{ get { return G("swimminglp"); } }
-        public List<BankFile> AmbientSubmerge{ get { return G("wadinglp"); } }
-        public List<BankFile> DistantWar     { get { return G("distantmachine_gun", "boombg", "motars"); } }
-        public List<BankFile> Planes         { get { return G("propplane", "planefly", "bomber2"); } }
+        public List<BankFile> AmbientUnderwater{ get { return Groups("swimminglp"); } }
+        public List<BankFile> AmbientSubmerge{ get { return Groups("wadinglp"); } }
+        public List<BankFile> DistantWar     { get { return Groups("distantmachine_gun", "boombg", "motars"); } }
+        public List<BankFile> Planes         { get { return Groups("propplane", "planefly", "bomber2"); } }
 
         // ---------------------------------------------------------- UI / misc
-        public List<BankFile> UiClick       { get { return G("clicksound"); } }
-        public List<BankFile> UiBeep        { get { return G("controlbeep"); } }
-        public List<BankFile> UiHover       { get { return G("category"); } }
+        public List<BankFile> UiClick       { get { return Groups("clicksound"); } }
+        public List<BankFile> UiBeep        { get { return Groups("controlbeep"); } }
+        public List<BankFile> UiHover       { get { return Groups("category"); } }
 
         // ---------------------------------------------------- utility
         static void Append(List<BankFile> dst, List<BankFile> src)
