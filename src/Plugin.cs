@@ -263,8 +263,7 @@ namespace OGSoundRemaster
 
             var sb = new StringBuilder(8192);
             sb.AppendLine("OG Sound Remaster " + Version + " - runtime report");
-            sb.Append("JalvaRix (MelvaTec)");
-            sb.AppendLine();
+            sb.AppendLine("JalvaRix (MelvaTec)");
             sb.AppendLine("generated " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",
                 CultureInfo.InvariantCulture));
             sb.AppendLine();

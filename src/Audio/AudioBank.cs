@@ -94,7 +94,7 @@ public sealed class AudioBank
 
             // A file under 64 KiB is read whole, so read equals size and the whole-file retry
             // below never runs for it.
-            int count = (int)Math.Min(size, (long)head.Length);
+            int count = (int)Math.Min(size, head.Length);
             int read;
             try
             {

@@ -293,7 +293,7 @@ public sealed partial class ClipStore
                 else if (st == (int)State.Failed) done = true;
                 else (s.Waiters ?? (s.Waiters = new List<Action<AudioClip>>(2))).Add(onReady);
             }
-            if (done) { var c = clip; RunOnMain(() => onReady(c)); return; }
+            if (done) { RunOnMain(() => onReady(clip)); return; }
         }
 
         // Does nothing unless the slot is Cold.

@@ -400,7 +400,7 @@ namespace OGSoundRemaster.Binding
                         var pack = packs[i];
                         if (Alive(pack)) { BindVoicePack(pack, i); }
                     }
-                    _log?.Invoke("bound " + packs.Length.ToString()
+                    _log?.Invoke("bound " + packs.Length
                                  + " squad voice packs to the original AVoice sets");
                 }
 
@@ -412,7 +412,7 @@ namespace OGSoundRemaster.Binding
                     Il2CppReferenceArray<GameManager.MissionInfo> arr = gm.missionInfo;
                     if (arr != null)
                     {
-                        int n = (int)arr.Length;
+                        int n = arr.Length;
                         if (n > 0 && n < 4096)
                         {
                             missions = new GameManager.MissionInfo[n];
@@ -437,7 +437,7 @@ namespace OGSoundRemaster.Binding
                         if (BindMissionVo(c => mi.debriefingSucceedVO = c, _map.BriefingVO(mission, 's'))) bound++;
                         if (BindMissionVo(c => mi.debriefingFailVO = c, _map.BriefingVO(mission, 'f'))) bound++;
                     }
-                    _log?.Invoke("bound " + bound.ToString() + " mission voice-over lines across " + missions.Length.ToString() + " missions");
+                    _log?.Invoke("bound " + bound + " mission voice-over lines across " + missions.Length + " missions");
                 }
             }
             catch (Exception e) { _warn?.Invoke("BindGameManager: " + e.Message); }
@@ -487,7 +487,7 @@ namespace OGSoundRemaster.Binding
                 {
                     var names = new List<string>(music.Count);
                     for (int i = 0; i < music.Count; i++) names.Add(music[i].Name);
-                    _log?.Invoke("mission " + (mission + 1).ToString() + " music: " + string.Join(", ", names)
+                    _log?.Invoke("mission " + (mission + 1) + " music: " + string.Join(", ", names)
                                  + " (from the original songs.txt)");
                 }
             }
@@ -925,19 +925,17 @@ namespace OGSoundRemaster.Binding
                 if (sweepClip == null)
                 {
                     // Not decoded yet; swap and replay the instant it lands.
-                    var captured = src;
-                    var original = current;
                     _store.Request(file, c =>
                     {
-                        if (c == null || !Alive(captured)) return;
+                        if (c == null || !Alive(src)) return;
                         try
                         {
-                            bool was = captured.isPlaying;
-                            captured.clip = c;
+                            bool was = src.isPlaying;
+                            src.clip = c;
                             // The pin lets later sweeps reach other sources holding this clip
                             // through Remapper.
-                            Remapper.Pin(original, c);
-                            if (was) captured.Play();
+                            Remapper.Pin(current, c);
+                            if (was) src.Play();
                         }
                         catch { }
                     });
@@ -1012,7 +1010,7 @@ namespace OGSoundRemaster.Binding
             }
 
             _sweepScratch.Clear();
-            if (bound > 0) _log?.Invoke("bound " + bound.ToString()
+            if (bound > 0) _log?.Invoke("bound " + bound
                                         + " vehicle audio sources to the original vehicle recordings");
         }
 

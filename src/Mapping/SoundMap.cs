@@ -391,13 +391,13 @@ namespace OGSoundRemaster.Mapping
             int n = missionIndex + 1;
             // For the first lookup, negative indices clamp to mission 1.
             if (n < 1) n = 1;
-            BankFile bf = _bank.Get("briefing/mission" + n + kind.ToString());
+            BankFile bf = _bank.Get("briefing/mission" + n + kind);
             if (bf != null) return bf;
             // The fallback wraps the index. Index 12 gives 12 % 10 + 1 = 3, and index -1 gives
             // ((-1 % 10) + 10) % 10 + 1 = 10. The result can still be null when that key is also
             // missing.
             int wrapped = ((missionIndex % 10) + 10) % 10 + 1;   // 1..10
-            return _bank.Get("briefing/mission" + wrapped + kind.ToString());
+            return _bank.Get("briefing/mission" + wrapped + kind);
         }
 
         // ------------------------------------------------------------ ambient
