@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 
 namespace OGSoundRemaster.Audio;

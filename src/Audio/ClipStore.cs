@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using AudioClip = UnityEngine.AudioClip;
 
 namespace OGSoundRemaster.Audio;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using AudioClip = UnityEngine.AudioClip;
 
 namespace OGSoundRemaster.Audio;
 
