@@ -192,8 +192,8 @@ namespace OGSoundRemaster
                     // When several folders match, the first one returned is used.
                     var found = Directory.GetDirectories(pluginRoot, "OGSound",
                         SearchOption.AllDirectories);
-                    foreach (var f in found)
-                        return f;
+                    if (found.Length > 0)
+                        return found[0];
                 }
             }
             catch { }

@@ -51,8 +51,6 @@ public sealed class AudioBank
 
     public readonly List<BankFile> Files = new List<BankFile>();
 
-    static readonly string[] Extensions = { ".wav", ".WAV", ".Wav" };
-
     public string RootPath { get; private set; }
     public int SkippedCount { get; private set; }
     public long TotalFileBytes { get; private set; }
